@@ -29,7 +29,8 @@ using System.Windows.Media;
 /// </summary>
 public sealed class VeilSetup
 {
-    private const string BaseUrl = "https://files.example/downloads/";
+    // VEIL_BASE_URL, when set, points the installer at another download server.
+    private static readonly string BaseUrl = Environment.GetEnvironmentVariable("VEIL_BASE_URL") ?? "https://files.example/downloads/";
 
     [STAThread]
     public static int Main(string[] args)
@@ -81,6 +82,12 @@ public sealed class VeilSetup
             }
         }
 
+        RunWindow(targetDir, noLaunch);
+        return 0;
+    }
+
+    private static void RunWindow(string targetDir, bool noLaunch)
+    {
         // In window mode Main returns 0 even when the install fails; the error is only shown in a
         // message box.
         Application app = new Application();
@@ -162,7 +169,6 @@ public sealed class VeilSetup
         };
 
         app.Run(win);
-        return 0;
     }
 
     /// <summary>
