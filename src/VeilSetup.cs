@@ -37,7 +37,7 @@ public sealed class VeilSetup
     {
         // This is set before any request, so every later WebClient call in the process uses TLS
         // 1.2 only.
-        System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
         string targetDir = null;
         bool noLaunch = false;
